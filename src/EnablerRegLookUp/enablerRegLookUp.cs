@@ -25,11 +25,12 @@ namespace EnablerRegLookUp
         /// <summary>
         /// DetectComplete handlers run in the order they are subscribed, so the workspace backup is
         /// taken before the configuration path is read. ApplyComplete restores the backup after the
-        /// upgrade has replaced files. baApplication_KBDetectBegin is not subscribed here.
+        /// upgrade has replaced files. DetectBegin runs the Windows update check.
         /// </summary>
         public void Register(BootstrapperApplication baApplication)
         {
             _engine = baApplication.Engine;
+            baApplication.DetectBegin += new EventHandler<DetectBeginEventArgs>(this.baApplication_KBDetectBegin);
             baApplication.DetectComplete += new EventHandler<DetectCompleteEventArgs>(this.baApplication_DetectWorkSpaceSetupCfg);
             baApplication.ApplyComplete += new EventHandler<ApplyCompleteEventArgs>(this.baApplication_ApplyCompleteWorkSpaceSetupCfg);
             baApplication.DetectComplete += new EventHandler<DetectCompleteEventArgs>(this.baApplication_DetectObjectEnabler);
