@@ -21,6 +21,7 @@ public class EnablerRegLookUpTests : IDisposable
     static EnablerRegLookUpTests()
     {
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(s_scratch, "registry"));
+        AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(s_scratch, true);
     }
 
     public void Dispose()
