@@ -14,14 +14,15 @@ using Xunit;
 
 public class EnablerRegLookUpTests : IDisposable
 {
-    static readonly string s_scratch = Path.Combine(Path.GetTempPath(), "EnablerRegLookUpTests-" + Guid.NewGuid());
+    static readonly string s_scratch = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scratch");
     readonly string m_dir = Path.Combine(s_scratch, Guid.NewGuid().ToString());
     Dictionary<string, string> m_variables;
 
     static EnablerRegLookUpTests()
     {
+        if (Directory.Exists(s_scratch))
+            Directory.Delete(s_scratch, true);
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(s_scratch, "registry"));
-        AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(s_scratch, true);
     }
 
     public void Dispose()
@@ -54,7 +55,7 @@ public class EnablerRegLookUpTests : IDisposable
         return Directory.Exists(bentley) ? Directory.GetFiles(bentley).Where(f => File.ReadAllText(f) == m_dir).ToArray() : new string[0];
     }
 
-    string InstalledProduct(string configurationPath)
+    void InstalledProduct(string configurationPath)
     {
         string upgradeCode = Guid.NewGuid().ToString("B");
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Bentley\Installed_Products\" + Guid.NewGuid()))
@@ -63,7 +64,6 @@ public class EnablerRegLookUpTests : IDisposable
             key.SetValue("ConfigurationPath", configurationPath);
         }
         WixInstallBA.WixInstallBA.SetupModel.BootstrapperApplicationData.WixBundleProperties = new WixInstallBA.WixBundleProperties { UpgradeCode = upgradeCode };
-        return upgradeCode;
     }
 
     [Fact]
@@ -104,7 +104,7 @@ public class EnablerRegLookUpTests : IDisposable
     [Fact]
     public void DetectCompleteWarnsOnUninstallWhenObjectEnablerListsProduct()
     {
-        string productCode = "{" + Guid.NewGuid().ToString("N").Aggregate("", (s, c) => s + (char)('0' + c % 10)) + "}";
+        string productCode = "{00000000-0000-0000-0000-000000000001}";
         Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Autodesk\Enablers\Civil3D\" + productCode).Dispose();
         string warning = new System.Resources.ResourceManager("ObjectEnablerLookUpExtension.objectEnablerExtResource", typeof(enablerRegLookUp).Assembly).GetString("warnAutoCivilInstalled");
 

@@ -45,7 +45,7 @@ namespace WixInstallBA
         public string SafeStringVariable(string name)
         {
             Engine engine = m_application.Engine;
-            return engine.StringVariables.Contains(name) ? engine.StringVariables[name] ?? string.Empty : string.Empty;
+            return engine.StringVariables.Contains(name) ? engine.StringVariables[name] : string.Empty;
         }
 
         public void SetStringVariable(string name, string value)
