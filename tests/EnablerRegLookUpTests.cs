@@ -129,11 +129,17 @@ public class EnablerRegLookUpTests : IDisposable
 
         string custom = Path.Combine(m_dir, "custom");
         Directory.CreateDirectory(custom);
-        File.WriteAllLines(Path.Combine(custom, "ConfigurationSetup.cfg"), new[] { "#_USTN_CUSTOM_CONFIGURATION=C:/old/", "_USTN_CUSTOM_CONFIGURATION=C:/Custom/Config/" });
+        File.WriteAllLines(Path.Combine(custom, "ConfigurationSetup.cfg"), new[] { "#_USTN_CUSTOM_CONFIGURATION=C:/old/", "_USTN_CUSTOM_CONFIGURATION = C:/Custom/Config/" });
         application = Start(true, "ConfigurationDirectory_V1=" + Path.Combine(m_dir, "default"));
         InstalledProduct(custom);
         application.OnDetectComplete(0);
         Assert.Equal(@"C:\Custom\Config\", WixInstallBA.WixInstallBA.SetupViewModel.SharedConfigurationDirectoryText);
+
+        File.WriteAllLines(Path.Combine(custom, "ConfigurationSetup.cfg"), new[] { "_USTN_CUSTOM_CONFIGURATION = " });
+        application = Start(true, "ConfigurationDirectory_V1=" + Path.Combine(m_dir, "default"));
+        InstalledProduct(custom);
+        application.OnDetectComplete(0);
+        Assert.Equal("", WixInstallBA.WixInstallBA.SetupViewModel.SharedConfigurationDirectoryText);
     }
 
     [Fact]

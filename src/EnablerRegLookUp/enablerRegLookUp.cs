@@ -238,19 +238,22 @@ namespace EnablerRegLookUp
 
             string enablerKeyPath = string.Empty;
 
-            foreach (string singletonKey1 in enablerKey.GetSubKeyNames())
+            using (enablerKey)
             {
-                RegistryKeyX  singletonKey2 = localmachine.OpenSubKey(@"SOFTWARE\Autodesk\Enablers\" + singletonKey1, REGOPTIONS.KEY_READ); 
-
-                   
-                foreach (String sk in singletonKey2.GetSubKeyNames())
+                foreach (string singletonKey1 in enablerKey.GetSubKeyNames())
                 {
-                    if (sk == productCode)
+                    using (RegistryKeyX  singletonKey2 = localmachine.OpenSubKey(@"SOFTWARE\Autodesk\Enablers\" + singletonKey1, REGOPTIONS.KEY_READ))
                     {
-                        _engine.Log(LogLevel.Standard, "AutoCad Civil 3D ObjectEnabler: Found registered MicroStation" + productCode);
-                        return true;
-                    }                                     
-                }                                             
+                        foreach (String sk in singletonKey2.GetSubKeyNames())
+                        {
+                            if (sk == productCode)
+                            {
+                                _engine.Log(LogLevel.Standard, "AutoCad Civil 3D ObjectEnabler: Found registered MicroStation" + productCode);
+                                return true;
+                            }                                     
+                        }                                             
+                    }
+                }
             }
 
             _engine.Log(LogLevel.Standard, "AutoCad Civil 3D ObjectEnabler: No registered MicroStation for object enabler");
@@ -308,11 +311,9 @@ namespace EnablerRegLookUp
                                             string configurationDir = WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("ConfigurationDirectory_V1");
                                             // If the stored path contains
                                             // ConfigurationDirectory_V1, the default layout is
-                                            // assumed. Note that an empty
-                                            // ConfigurationDirectory_V1 is contained in every
-                                            // path, so this branch is always taken when it is
-                                            // empty.
-                                            if (productBundleUpgradeCode.Contains(configurationDir))
+                                            // assumed. An empty ConfigurationDirectory_V1 does
+                                            // not count, so the stored path's file is read.
+                                            if (!string.IsNullOrEmpty(configurationDir) && productBundleUpgradeCode.Contains(configurationDir))
                                             {
                                                 // counfiguration path will be same as the default path - updating just the Path 
                                                 WixInstallBA.WixInstallBA.SetupViewModel.SharedConfigurationDirectoryText = System.IO.Path.Combine(configurationDir, @"Configuration\");
@@ -324,17 +325,16 @@ namespace EnablerRegLookUp
                                                 {
                                                     while ((line = reader.ReadLine()) != null)
                                                     {
-                                                        // Lines containing '#' are skipped as comments. The
-                                                        // value starts one character after the name, so that
-                                                        // single separator is skipped. For example,
-                                                        // "_USTN_CUSTOM_CONFIGURATION = C:/x" gives " C:/x"
-                                                        // with the leading space kept.
+                                                        // Lines containing '#' are skipped as comments. After the
+                                                        // name, the single separator character is skipped and the
+                                                        // spaces around it are trimmed. For example,
+                                                        // "_USTN_CUSTOM_CONFIGURATION = C:/x" gives "C:/x".
                                                         if (line.Contains("_USTN_CUSTOM_CONFIGURATION") && !line.Contains("#"))
                                                         {
-                                                            // If the matching line ends exactly at the name, the
-                                                            // start index is past the end and Substring throws.
-                                                            // That exception is caught by the outer catch.
-                                                            string path = line.Substring(line.IndexOf("_USTN_CUSTOM_CONFIGURATION") + ("_USTN_CUSTOM_CONFIGURATION".Length + 1));
+                                                            // A line that ends at the name or the separator gives
+                                                            // an empty path.
+                                                            string path = line.Substring(line.IndexOf("_USTN_CUSTOM_CONFIGURATION") + "_USTN_CUSTOM_CONFIGURATION".Length).Trim();
+                                                            path = path.Length > 0 ? path.Substring(1).Trim() : path;
                                
                                                             if (path.Length <= 0)
                                                             {
