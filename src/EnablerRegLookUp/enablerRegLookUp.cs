@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using WixInstallBA;
-using EnablerRegLookUp;
 
 namespace EnablerRegLookUp
 {
@@ -157,8 +156,7 @@ namespace EnablerRegLookUp
                 _engine.Log(LogLevel.Standard,"Cannot find any value for [ConfigurationDirectory]");
                 return;
             }
-            string cfgFilePath = "";
-            cfgFilePath = System.IO.Path.Combine(System.IO.Path.Combine(configurationDir, "Configuration"), "WorkSpaceSetup.cfg");
+            string cfgFilePath = System.IO.Path.Combine(System.IO.Path.Combine(configurationDir, "Configuration"), "WorkSpaceSetup.cfg");
             if (System.IO.File.Exists(cfgFilePath))
             {
                 _engine.Log(LogLevel.Standard, string.Format("Creating backup for file {0}",cfgFilePath));
@@ -235,8 +233,6 @@ namespace EnablerRegLookUp
                 _engine.Log(LogLevel.Standard, "AutoCad Civil 3D ObjectEnabler: AutoCad Civil 3D ObjectEnabler is not installed ");
                 return false;
             }   
-
-            string enablerKeyPath = string.Empty;
 
             using (enablerKey)
             {

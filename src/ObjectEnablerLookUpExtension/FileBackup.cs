@@ -28,7 +28,7 @@ namespace ObjectEnablerLookUpExtension
         {
             get
             {
-                return string.IsNullOrEmpty(m_filePath) ? false : true;
+                return !string.IsNullOrEmpty(m_filePath);
             }
         }
         /// <summary>
