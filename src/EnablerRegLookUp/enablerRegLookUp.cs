@@ -236,11 +236,11 @@ namespace EnablerRegLookUp
 
             using (enablerKey)
             {
-                foreach (string singletonKey1 in enablerKey.GetSubKeyNames())
+                foreach (string enablerName in enablerKey.GetSubKeyNames())
                 {
-                    using (RegistryKeyX  singletonKey2 = localmachine.OpenSubKey(@"SOFTWARE\Autodesk\Enablers\" + singletonKey1, REGOPTIONS.KEY_READ))
+                    using (RegistryKeyX enablerSubKey = localmachine.OpenSubKey(@"SOFTWARE\Autodesk\Enablers\" + enablerName, REGOPTIONS.KEY_READ))
                     {
-                        foreach (String sk in singletonKey2.GetSubKeyNames())
+                        foreach (String sk in enablerSubKey.GetSubKeyNames())
                         {
                             if (sk == productCode)
                             {
@@ -301,15 +301,15 @@ namespace EnablerRegLookUp
                                     string productBundleUpgradeCode = (string)appVersionKey.GetValue("BundleUpgradeCode");
                                     if (productBundleUpgradeCode != null && productBundleUpgradeCode.Equals(upgradeCode))
                                     {
-                                        productBundleUpgradeCode = (string)appVersionKey.GetValue("ConfigurationPath");
-                                        if (productBundleUpgradeCode != null)
+                                        string configurationPath = (string)appVersionKey.GetValue("ConfigurationPath");
+                                        if (configurationPath != null)
                                         {
                                             string configurationDir = WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("ConfigurationDirectory_V1");
                                             // If the stored path contains
                                             // ConfigurationDirectory_V1, the default layout is
                                             // assumed. An empty ConfigurationDirectory_V1 does
                                             // not count, so the stored path's file is read.
-                                            if (!string.IsNullOrEmpty(configurationDir) && productBundleUpgradeCode.Contains(configurationDir))
+                                            if (!string.IsNullOrEmpty(configurationDir) && configurationPath.Contains(configurationDir))
                                             {
                                                 // counfiguration path will be same as the default path - updating just the Path 
                                                 WixInstallBA.WixInstallBA.SetupViewModel.SharedConfigurationDirectoryText = System.IO.Path.Combine(configurationDir, @"Configuration\");
@@ -317,7 +317,7 @@ namespace EnablerRegLookUp
                                             }
                                             else
                                             {
-                                                using (System.IO.StreamReader reader = new System.IO.StreamReader(System.IO.Path.Combine(productBundleUpgradeCode, "ConfigurationSetup.cfg")))
+                                                using (System.IO.StreamReader reader = new System.IO.StreamReader(System.IO.Path.Combine(configurationPath, "ConfigurationSetup.cfg")))
                                                 {
                                                     while ((line = reader.ReadLine()) != null)
                                                     {
